@@ -11,7 +11,7 @@ public class Rule{public bool enabled;public string name,publisher;}
 public class Policy{public string mode;public Rule[] blocked;public int revision;}
 public class BlockEvent{public string id,sid,file,time,user;}
 public class RunningWarning{public string id,file;public double seconds;}
-public class u<T>{public T items;public u(){}public u(T items){this.items=items;}}
+public class Envelope<T>{public T items;public Envelope(){}public Envelope(T items){this.items=items;}}
 public static class Core{public static readonly string InstallDir=Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location).TrimEnd(Path.DirectorySeparatorChar);
  public static readonly string Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"CALVADOR"),Private=Path.Combine(Root,"private");
  public static string Key(string s){return new string((s??"").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();}

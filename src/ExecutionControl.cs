@@ -49,7 +49,7 @@ public static class ExecutionControl{public static readonly string Script=Path.C
  public static string Apply(Policy policy,List<Product> inventory){if(policy==null||policy.mode!="blocklist")throw new Exception("비허용 목록 정책이 아닙니다.");var matched=inventory.Where(p=>(policy.blocked??new Rule[0]).Any(r=>Matches(p,r))).ToArray();var safe=matched.SelectMany(p=>p.executables??new string[0]).Where(SafeExecutable).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();var manual=matched.Where(p=>(p.executables??new string[0]).Length==0).Select(p=>p.name).Distinct().ToArray();string sig=String.Join("|",safe.OrderBy(p=>p).Select(p=>p+":"+File.GetLastWriteTimeUtc(p).Ticks))+":"+policy.revision;
  // The script runs again when the signature changes and at least every 5 minutes otherwise. The
  // plan is written before the script reads it.
- if(sig!=signature||DateTime.UtcNow-applied>TimeSpan.FromMinutes(5)){string plan=Path.Combine(Core.Private,"block-plan.json");Core.Atomic(plan,Core.Json().Serialize(new u<string[]>(safe)));Run(plan,false);signature=sig;applied=DateTime.UtcNow;}
+ if(sig!=signature||DateTime.UtcNow-applied>TimeSpan.FromMinutes(5)){string plan=Path.Combine(Core.Private,"block-plan.json");Core.Atomic(plan,Core.Json().Serialize(new Envelope<string[]>(safe)));Run(plan,false);signature=sig;applied=DateTime.UtcNow;}
  // The result is cut to 950 characters.
  string result=safe.Length>0?"실행 차단 적용 · "+safe.Length+"개 파일":matched.Length>0?"실행 차단 미적용":"차단 대상 프로그램 미설치";if(manual.Length>0)result+=" · 실행파일 확인 필요: "+String.Join(", ",manual);return result.Length<=950?result:result.Substring(0,950);}
  public static void Remove(){Run(Path.Combine(Core.Private,"block-plan.json"),true);}

@@ -24,7 +24,7 @@ public class AgentTests:IDisposable{static readonly string Exe=typeof(Core).Asse
  [Fact]public void BlockWritesThePlanAndCallsTheScript(){ExecutionControl.InstallResource();var embedded=new MemoryStream();typeof(Core).Assembly.GetManifestResourceStream("ApplyPolicy.ps1").CopyTo(embedded);Assert.Equal(embedded.ToArray(),File.ReadAllBytes(ExecutionControl.Script));
   string exe=Copy("app.exe"),plan=Path.Combine(Core.Private,"block-plan.json");
   Assert.Equal("실행 차단 적용 · 1개 파일",ExecutionControl.Apply(Block("CALVADOR"),new List<Product>{new Product{name="CALVADOR Demo",executables=new[]{exe}}}));
-  Assert.Equal(new[]{exe},Core.Json().Deserialize<u<string[]>>(File.ReadAllText(plan)).items);
+  Assert.Equal(new[]{exe},Core.Json().Deserialize<Envelope<string[]>>(File.ReadAllText(plan)).items);
   Assert.Equal("& '"+ExecutionControl.Script+"' -PlanPath '"+plan+"'",LastCall());
   Assert.Equal("비허용 목록 정책이 아닙니다.",Assert.Throws<Exception>(()=>ExecutionControl.Apply(new Policy{mode="allowlist"},new List<Product>())).Message);
   Assert.Equal("실행 차단 미적용 · 실행파일 확인 필요: CALVADOR Demo",ExecutionControl.Apply(Block("CALVADOR"),new List<Product>{new Product{name="CALVADOR Demo"}}));
